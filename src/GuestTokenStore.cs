@@ -25,7 +25,8 @@ internal sealed class GuestTokenException : Exception
 /// </summary>
 internal static class GuestTokenStore
 {
-    private const string StorePath = @"C:\ProgramData\AlteNor\LiveAgent\GuestTokens.dat";
+    private static readonly string StorePath = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "AlteNor", "LiveAgent", "GuestTokens.dat");
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("AlteNor.Live guest tokens");
     private static readonly object _lock = new();
 

@@ -87,6 +87,35 @@ internal static class LiveV2
     public enum RegisterOutcome { Ok, AlreadyRegistered, NotAccessList, Failed }
 
     /// <summary>
+    /// Follow the session's live stream: a GET of <c>live-v2/subscribe</c> carrying the
+    /// credential its security mode needs, read as server-sent events, so each <c>data:</c>
+    /// line reaches <paramref name="onEvent"/> as it arrives. Returns when the stream ends
+    /// (status OK, no error) or with the status and error text of a refusal.
+    /// Cancelling drops the stream.
+    /// </summary>
+    public static async Task<(HttpStatusCode Status, string Error)> SubscribeAsync(
+        HttpClient http, string projectUrl, string apiKey,
+        long sessionId, string securityMode, string? extraCredential, string idMachine,
+        Action<string> onEvent, CancellationToken ct)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Get, $"{projectUrl}{FunctionPath}/subscribe?session_id={sessionId}");
+        request.Headers.Add("apikey", apiKey);
+        request.Headers.Add("Authorization", "Bearer " + apiKey);
+        AddCredentialHeaders(request.Headers, sessionId, securityMode, extraCredential, idMachine);
+
+        using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
+        if (!response.IsSuccessStatusCode)
+            return (response.StatusCode, ErrorText(await response.Content.ReadAsStringAsync(ct)));
+
+        using var cancel = ct.Register(response.Dispose);
+        using var reader = new StreamReader(await response.Content.ReadAsStreamAsync());
+        string? line;
+        while ((line = await reader.ReadLineAsync()) != null)
+            if (line.StartsWith("data:", StringComparison.Ordinal)) onEvent(line.Substring(5).Trim());
+        return (response.StatusCode, "");
+    }
+
+    /// <summary>
     /// The credential headers a subscribe GET needs for this session's security mode. PIN
     /// and Password carry the credential. Access sessions carry the guest token we saved.
     /// </summary>
