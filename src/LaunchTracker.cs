@@ -37,7 +37,10 @@ internal static class LaunchTracker
         }
     }
 
-    /// <summary>Grants Everyone full control of the folder so every account can share it.
+    /// <summary>Lets Everyone read, create and write files in the folder so every account can
+    /// share it, but not delete, rename or re-permission what is there: with full control a
+    /// standard user could swap a file the elevated agent writes, or the folder, for a link.
+    /// It replaces Everyone's grant, so one that an earlier agent left is narrowed too.
     /// Only an elevated process can grant it, so otherwise this does nothing.</summary>
     public static void EnsureCommonAccess(string dir)
     {
@@ -47,8 +50,8 @@ internal static class LaunchTracker
             var info = new DirectoryInfo(dir);
             var acl = info.GetAccessControl();
             var everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-            acl.AddAccessRule(new FileSystemAccessRule(
-                everyone, FileSystemRights.FullControl,
+            acl.SetAccessRule(new FileSystemAccessRule(
+                everyone, FileSystemRights.ReadAndExecute | FileSystemRights.Write,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                 PropagationFlags.None, AccessControlType.Allow));
             info.SetAccessControl(acl);
