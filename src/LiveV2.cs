@@ -48,7 +48,7 @@ internal static class LiveV2
         {
             session_id    = sessionId,
             magic_word    = magic,
-            guest_name    = string.IsNullOrWhiteSpace(guestName) ? (Environment.MachineName) : guestName,
+            guest_name    = string.IsNullOrWhiteSpace(guestName) ? Environment.MachineName : guestName,
             id_machine    = idMachine,
             guest_token   = token,
             agent_version = AgentVersion,
@@ -149,8 +149,7 @@ internal static class LiveV2
         var isPassword = securityMode.Equals("Password", StringComparison.OrdinalIgnoreCase);
         if (!(isPin || isPassword) || string.IsNullOrEmpty(extraCredential)) return null;
 
-        var value = extraCredential;
-        foreach (var c in value)
+        foreach (var c in extraCredential)
             if (c < 0x20 || c > 0x7E)
                 return "This session's " + (isPin ? "PIN" : "password") +
                        " has characters Live can't send when subscribing (only English letters, digits and symbols can be sent)." +
