@@ -48,8 +48,7 @@ public class SupabaseEdgeFunctionPoster : IDisposable
         }
         catch (Exception ex)
         {
-            bool isNetworkError = IsNetworkError(ex);
-            return (false, ex.Message, isNetworkError);
+            return (false, ex.Message, IsNetworkError(ex));
         }
     }
 
