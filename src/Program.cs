@@ -50,7 +50,7 @@ internal static class Program
         LaunchTracker.Step("Exception handlers registered");
 
         LaunchTracker.Step("Acquiring single-instance mutex...");
-        using var _mutex = new Mutex(true, @"Local\LiveAgent_SingleInstance_Mutex", out bool createdNew);
+        using var mutex = new Mutex(true, @"Local\LiveAgent_SingleInstance_Mutex", out bool createdNew);
         try { File.AppendAllText(rootLog, $"\nMutex createdNew: {createdNew}"); } catch { }
         LaunchTracker.Step($"Mutex acquired - createdNew={createdNew}");
 
